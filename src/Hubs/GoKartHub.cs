@@ -1,0 +1,10 @@
+using Microsoft.AspNetCore.SignalR;
+
+namespace GoKart.Hubs
+{
+    public class GoKartHub
+    {
+        public GoKartHub()
+        { }
+    }
+}
