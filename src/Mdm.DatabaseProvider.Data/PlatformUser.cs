@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Identity;
+
+namespace Mdm.DatabaseProvider.Data
+{
+    public class PlatformUser : IdentityUser
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Mdm.Models
+{
+    public enum DeviceStatusEnum
+    {
+        Installing,
+        Streaming
+    }
+}

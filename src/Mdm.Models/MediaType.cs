@@ -1,0 +1,7 @@
+namespace Mdm.Models
+{
+    public enum MediaType
+    {
+        Image
+    }
+}
