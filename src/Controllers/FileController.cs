@@ -50,7 +50,7 @@ namespace GoKart.Controllers
             return File(stream, "application/octet-stream", fileName);
         }
 
-        [HttpGet]
+        [HttpGet("Delete")]
         [ActionName("Delete")]
         public async Task<IActionResult> Delete(Guid id)
         {
@@ -59,7 +59,7 @@ namespace GoKart.Controllers
             return View(app);
         }
 
-        [HttpPost]
+        [HttpPost("ConfirmDelete")]
         [ActionName("ConfirmDelete")]
         public async Task<IActionResult> ConfirmDelete(Guid id)
         {

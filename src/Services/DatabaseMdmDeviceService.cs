@@ -80,6 +80,7 @@ namespace GoKart.Services
         {
             var appName = fileControlDataProvider.GetApplicationPackageName(applicationId).Result;
             var connectionId = GetConnectionId(serial);
+            if (connectionId is null) { return; }
             hubContext.Clients.Client(connectionId).SendAsync("ExecuteCommand", "Run app: " + appName,
                 new CancellationTokenSource().Token);
         }

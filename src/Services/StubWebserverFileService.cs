@@ -66,7 +66,7 @@ namespace GoKart.Services
                 var toUpload = new Mdm.Models.File()
                 {
                     FileName = applicationFile.FileName,
-                    FilePath = "ServerFiles\\Apks"
+                    FilePath = "ServerFiles/Apks"
                 };
                 // The file row is registered before the upload, so its id is known to look up the
                 // final path.
@@ -88,7 +88,7 @@ namespace GoKart.Services
                     var toUpload = new Mdm.Models.File()
                     {
                         FileName = wwwFormFile.FileName,
-                        FilePath = "ServerFiles\\Images"
+                        FilePath = "ServerFiles/Images"
                     };
                     var uploadID = fileControlDataProvider.RegisterFile(toUpload).Result;
                     var media = new Media()
@@ -104,8 +104,7 @@ namespace GoKart.Services
                 
             }
 
-            fileControlDataProvider.RegisterApplication(application);
-            return Task.CompletedTask;
+            return fileControlDataProvider.RegisterApplication(application);
         }
 
         /// <summary>
