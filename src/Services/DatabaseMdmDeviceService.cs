@@ -139,7 +139,7 @@ namespace GoKart.Services
             }
             _isSynchronizingApps = true;
             // Only connections whose serial is already known take part.
-            var registeredDevices = clientSerials.Where(a => a.Key != null && a.Value != null);
+            var registeredDevices = clientSerials.Where(a => a.Key != null && a.Value != null).ToList();
             foreach (var onlineDevice in registeredDevices)
             {
             try
@@ -167,10 +167,7 @@ namespace GoKart.Services
                     .InvokeAsync<List<PackageDto>>("SyncAllPackages", jsonPayload, new CancellationTokenSource().Token);
                 foreach (var package in updatePackageList)
                 {
-                    // Matches on the raw ApkPackageName, while the payload had ".apk" removed, so
-                    // a name that contained ".apk" has no match and First throws, ending this
-                    // device's loop in the catch.
-                    var fileId = databasePackageList.First(a => a.ApkPackageName == package.PackageName).ApplicationFile.File.Id;
+                    var fileId = databasePackageList.First(a => a.ApkPackageName.Replace(".apk", "") == package.PackageName).ApplicationFile.File.Id;
                     await hubContext.Clients.Client(onlineDevice.Key).SendAsync("RequestFile", fileId, new CancellationTokenSource().Token);
                 }
             }
