@@ -12,8 +12,8 @@ builder.Services.AddDefaultIdentity<PlatformUser>(options => options.SignIn.Requ
     .AddEntityFrameworkStores<PlatformDbContext>();
 builder.Services.AddControllersWithViews();
 builder.Services.AddRazorPages();
-// ChatHub waits inside its methods for the headsets' answers, which needs more than one
-// invocation at a time.
+// ChatHub waits inside its methods for the headsets' answers; SignalR asks for more than one
+// invocation at a time per client for that.
 builder.Services.AddSignalR(options => options.MaximumParallelInvocationsPerClient = 2);
 
 builder.Services.AddSingleton<DatabaseChangesHandler>();
