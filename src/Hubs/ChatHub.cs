@@ -19,16 +19,16 @@ namespace GoKart.Hubs
             this.mdmDeviceService = mdmDeviceService;
         }
 
-        public override Task OnConnectedAsync()
+        public override async Task OnConnectedAsync()
         {
-            mdmDeviceService.OnConnectedAsync(Context.ConnectionId);
-            return base.OnConnectedAsync();
+            await mdmDeviceService.OnConnectedAsync(Context.ConnectionId);
+            await base.OnConnectedAsync();
         }
 
-        public override Task OnDisconnectedAsync(Exception? ex)
+        public override async Task OnDisconnectedAsync(Exception? ex)
         {
-            mdmDeviceService.OnDisconnectedAsync(Context.ConnectionId);
-            return base.OnDisconnectedAsync(ex);
+            await mdmDeviceService.OnDisconnectedAsync(Context.ConnectionId);
+            await base.OnDisconnectedAsync(ex);
         }
 
         public async Task OnBatteryLevelChange(string batteryLevel)
@@ -81,6 +81,7 @@ namespace GoKart.Hubs
             {
                 tasks.Add(Task.Run(async () =>
                 {
+                    if (connection is null) { return false; }
                     var res = await Clients.Client(connection).InvokeAsync<bool>("LaunchPackage", packageId, new CancellationTokenSource().Token); ;
 
                     return res;

@@ -66,7 +66,7 @@ public class HubTests(GoKartFactory app) : IClassFixture<GoKartFactory>
         Assert.False(await first.InvokeAsync<bool>("RunAppOnHeadset", "com.example.kart", "HS-L1"));
         Assert.False(await first.InvokeAsync<bool>("RunAppOnHeadset", "com.example.kart", "UNKNOWN"));
         answers.Enqueue(false);
-        Assert.Equal([false, true], await first.InvokeAsync<List<bool>>("RunAppOnHeadsets", "com.example.kart", new List<string> { "HS-L1", "HS-L2" }));
+        Assert.Equal([false, false, true], await first.InvokeAsync<List<bool>>("RunAppOnHeadsets", "com.example.kart", new List<string> { "HS-L1", "UNKNOWN", "HS-L2" }));
     }
 
     [Fact]
