@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.AspNetCore.SignalR;
 using NuGet.Protocol;
 using System.Text.Json;
@@ -23,7 +24,7 @@ namespace GoKart.Services
         /// <summary>
         /// Key is the connection id; value stays null until the device has answered "GetSerial".
         /// </summary>
-        private Dictionary<string ,string> clientSerials = new();
+        private ConcurrentDictionary<string ,string> clientSerials = new();
         private readonly DatabaseChangesHandler _databaseChangesHandler;
         private readonly List<string> registeredSerialNo = new List<string>();
         private bool _isSynchronizingApps = false;
@@ -94,11 +95,11 @@ namespace GoKart.Services
         public string GoKartConnectionId { get; set; }
         
         /// <summary>
-        /// Dictionary.Add throws if the same connection id connects twice.
+        /// A connection id that connects twice keeps its first entry.
         /// </summary>
         public Task OnConnectedAsync (string connectionId)
         {
-            clientSerials.Add(connectionId, null);
+            clientSerials.TryAdd(connectionId, null);
             return Task.CompletedTask;
         }
 
@@ -108,7 +109,7 @@ namespace GoKart.Services
         /// </summary>
         public Task OnDisconnectedAsync(string connectionId)
         {
-            clientSerials.Remove(connectionId);
+            clientSerials.TryRemove(connectionId, out _);
             return deviceControlDataProvider.ClientDisconnected(connectionId);
         }
 

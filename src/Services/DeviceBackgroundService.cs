@@ -30,8 +30,8 @@ namespace GoKart.Services
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             // The scope is kept for the life of the service so the resolved device service stays
-            // alive.
-            var scope = serviceScopeFactory.CreateScope();
+            // alive, and disposed when the service stops.
+            using var scope = serviceScopeFactory.CreateScope();
             deviceService = scope.ServiceProvider.GetService<IMdmDeviceService>();
             Start();
 
