@@ -63,7 +63,7 @@ namespace GoKart.Hubs
         {
             var connectionId = mdmDeviceService.GetConnectionId(serialNo);
             if (connectionId is null) { return false; }
-            return await Clients.Client(connectionId).InvokeAsync<bool>("LaunchPackage", packageId, new CancellationTokenSource().Token); ;
+            return await Clients.Client(connectionId).InvokeAsync<bool>("LaunchPackage", packageId, new CancellationTokenSource().Token);
         }
 
         public async Task<List<bool>> RunAppOnHeadsets(string packageId, List<string> serialNos)
@@ -82,15 +82,13 @@ namespace GoKart.Hubs
                 tasks.Add(Task.Run(async () =>
                 {
                     if (connection is null) { return false; }
-                    var res = await Clients.Client(connection).InvokeAsync<bool>("LaunchPackage", packageId, new CancellationTokenSource().Token); ;
-
-                    return res;
+                    return await Clients.Client(connection).InvokeAsync<bool>("LaunchPackage", packageId, new CancellationTokenSource().Token);
                 }));
             }
 
-            var test = await Task.WhenAll(tasks);
+            var results = await Task.WhenAll(tasks);
 
-            return Enumerable.ToList(test);
+            return results.ToList();
         }
 
         public async Task RegisterInstallation(Guid appId)
