@@ -21,7 +21,6 @@ namespace GoKart.Controllers
 
         public IActionResult Index()
         {
-            var allApplications = fileControlDataProvider.GetAllApplication().Result;
             var applications = fileControlDataProvider.GetAllApplication().Result.Where(a => a.ApplicationFile.File.DeletedOn == DateTime.MinValue).ToList();
             var model = new ApplicationVM()
             {

@@ -88,8 +88,7 @@ namespace GoKart.Services
 
         public string GetConnectionId(string serial)
         {
-            var conID= deviceControlDataProvider.GetSignalRConnectionId(serial).Result;
-            return conID;
+            return deviceControlDataProvider.GetSignalRConnectionId(serial).Result;
         }
 
         public string GoKartConnectionId { get; set; }

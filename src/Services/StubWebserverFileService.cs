@@ -38,7 +38,7 @@ namespace GoKart.Services
             }
             catch
             {
-                return Task.FromResult((hostEnvironment.ContentRootFileProvider.GetFileInfo($"/ServerFiles/Apks/9f27c09e-4a4f-4cfe-b78b-c6f560105121").CreateReadStream(), "stubapp.apk"));
+                return Task.FromResult((hostEnvironment.ContentRootFileProvider.GetFileInfo("/ServerFiles/Apks/9f27c09e-4a4f-4cfe-b78b-c6f560105121").CreateReadStream(), "stubapp.apk"));
             }
         }
 
@@ -81,13 +81,13 @@ namespace GoKart.Services
             }
 
             //process media files
-            foreach (var wwwFormFile in mediaFiles)
+            foreach (var mediaFile in mediaFiles)
             {
-                if (wwwFormFile != null && wwwFormFile.Length > 0)
+                if (mediaFile != null && mediaFile.Length > 0)
                 {
                     var toUpload = new Mdm.Models.File()
                     {
-                        FileName = wwwFormFile.FileName,
+                        FileName = mediaFile.FileName,
                         FilePath = "ServerFiles/Images"
                     };
                     var uploadID = fileControlDataProvider.RegisterFile(toUpload).Result;
@@ -98,7 +98,7 @@ namespace GoKart.Services
                     };
                 // Assumes ApplicationMedia is already created by the Application constructor.
                 application.ApplicationMedia.Add(media);
-                UploadFile(uploadID, wwwFormFile);
+                UploadFile(uploadID, mediaFile);
                 }
 
                 
